@@ -1,0 +1,180 @@
+/*
+ * Sets up the desktop app at start. It registers a view template locator and builds the services
+ * and the menu database wrapper. It reads the stored database version when the database exists,
+ * then hands everything to the main view model of a new main window. Once startup runs, the view
+ * model initializes, the tray is attached and an update check begins. BuildKarte builds one tile
+ * control in code that serves both dishes and groups by switching visibility through bindings.
+ */
+using System;
+using System.IO;
+using System.Net.Http;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Telriro.App.Services;
+using Telriro.App.ViewModels;
+using Telriro.Core;
+using Telriro.Core.Services;
+
+namespace Telriro.App;
+
+public sealed partial class App : Avalonia.Application
+{
+    public override void OnFrameworkInitializationCompleted()
+    {
+        DataTemplates.Add(new TemplateLocator());
+
+        // Only the classic desktop lifetime gets services and a window; under any other lifetime
+        // just the base call at the end runs.
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            // The 10-second timeout makes a stalled request fail well before HttpClient's default
+            // of 100 seconds; GetState is passed as a delegate, not called here.
+            var felix = new FelixService(
+                new HttpClient { Timeout = TimeSpan.FromSeconds(10) },
+                Path.Combine(GourmetPfade.DatenOrdner, "felix-cache.json"),
+                GourmetEmbeddedProvider.GetState);
+            var updates = new UpdateService();
+            var alerts = new AlertService();
+
+            var db = new GourmetDb();
+            var menuService = new MenuService(db);
+            var dbVm = new DbVersionViewModel();
+            // The version is read only when the database exists, and a null result is stored as an
+            // empty string.
+            if (db.Exists())
+                dbVm.AktuelleVersion = menuService.GetDbVersion() ?? "";
+            dbVm.DbGeandert = true;
+
+            desktop.MainWindow = new MainWindow
+            {
+                DataContext = new MainViewModel(felix, menuService, dbVm, updates, alerts)
+            };
+
+            var vm = desktop.MainWindow.DataContext as MainViewModel;
+            // Initialization is awaited before the tray is attached, and the update task is
+            // started without being awaited, so the handler returns while the check runs.
+            desktop.Startup += async (_, _) =>
+            {
+                await (desktop.MainWindow.DataContext as MainViewModel)!.InitialisiereAsync();
+                vm?.InitializeTray(desktop.MainWindow);
+                updates.CheckForUpdatesAsync();
+            };
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    private static Control BuildKarte()
+    {
+        var panel = new Panel();
+        // The height follows the KartenHoehe resource through an observable, so a change to that
+        // resource resizes the tile.
+        panel.Bind(Layoutable.HeightProperty, panel.GetResourceObservable("KartenHoehe"));
+
+        // The dish button and the group border share one Panel and overlap; IstArtikel and
+        // IstGruppe decide which of them is visible.
+        var artikelKnopf = new Button();
+        panel.Children.Add(artikelKnopf);
+        artikelKnopf.Classes.Add("karte");
+        artikelKnopf.BindClass("ausverkauft", new Binding("Artikel.IstAusverkauft"), null);
+        artikelKnopf.Bind(Visual.IsVisibleProperty, new Binding("IstArtikel"));
+        // The tile's data context is the item, so the command is looked up on the enclosing
+        // window's data context and receives the item's Artikel as its parameter.
+        artikelKnopf.Bind(Button.CommandProperty, new Binding("DataContext.ArtikelWaehlenCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+        });
+        artikelKnopf.Bind(Button.CommandParameterProperty, new Binding("Artikel"));
+
+        var inhalt = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+        artikelKnopf.Content = inhalt;
+
+        var name = new TextBlock();
+        inhalt.Children.Add(name);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Classes.Add("kartenname");
+
+        // The price column takes the spare width, while the remaining-stock and badge boxes size
+        // to their text at the right edge.
+        var fuss = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto") };
+        inhalt.Children.Add(fuss);
+        Grid.SetRow(fuss, 1);
+
+        var preis = new TextBlock();
+        fuss.Children.Add(preis);
+        preis.Bind(TextBlock.TextProperty, new Binding("Artikel.PreisText"));
+        preis.Classes.Add("kartenpreis");
+        preis.VerticalAlignment = VerticalAlignment.Bottom;
+
+        var rest = new Border();
+        fuss.Children.Add(rest);
+        Grid.SetColumn(rest, 1);
+        rest.Classes.Add("rest");
+        rest.Bind(Visual.IsVisibleProperty, new Binding("Artikel.HatRest"));
+        rest.Margin = new Thickness(0, 0, 6, 0);
+        var restText = new TextBlock();
+        rest.Child = restText;
+        restText.Bind(TextBlock.TextProperty, new Binding("Artikel.RestText"));
+
+        var badge = new Border();
+        fuss.Children.Add(badge);
+        Grid.SetColumn(badge, 2);
+        badge.Classes.Add("badge");
+        badge.Bind(Visual.IsVisibleProperty, new Binding("Artikel.HatBadge"));
+        var badgeText = new TextBlock();
+        badge.Child = badgeText;
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Artikel.BadgeText"));
+
+        // It is added after the other content and spans both rows, so when IstAusverkauft is true
+        // the sold-out overlay is drawn over the whole tile.
+        var ausverkauft = new Border();
+        inhalt.Children.Add(ausverkauft);
+        Grid.SetRowSpan(ausverkauft, 2);
+        ausverkauft.Classes.Add("ausverkauft");
+        ausverkauft.Bind(Visual.IsVisibleProperty, new Binding("Artikel.IstAusverkauft"));
+        ausverkauft.Child = new TextBlock { Text = "AUSVERKAUFT" };
+
+        var gruppe = new Border();
+        panel.Children.Add(gruppe);
+        gruppe.Classes.Add("karte");
+        gruppe.Bind(Visual.IsVisibleProperty, new Binding("IstGruppe"));
+
+        var gruppenInhalt = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
+        gruppe.Child = gruppenInhalt;
+
+        var kopf = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        gruppenInhalt.Children.Add(kopf);
+
+        var punkt = new Ellipse { Width = 10, Height = 10 };
+        kopf.Children.Add(punkt);
+        punkt.Bind(Shape.FillProperty, new Binding("Farbe"));
+        punkt.VerticalAlignment = VerticalAlignment.Center;
+
+        var gruppenName = new TextBlock();
+        kopf.Children.Add(gruppenName);
+        gruppenName.Bind(TextBlock.TextProperty, new Binding("Name"));
+        gruppenName.Classes.Add("kartenname");
+
+        var varianten = new ItemsControl();
+        gruppenInhalt.Children.Add(varianten);
+        Grid.SetRow(varianten, 1);
+        varianten.Bind(ItemsControl.ItemsSourceProperty, new Binding("Varianten"));
+        varianten.Margin = new Thickness(0, 8, 0, 0);
+        // Each variant list gets its panel from BuildVariantenPanel, and each VarianteVm item gets
+        // a fresh control from BuildVarianteVorlage, which ignores the data arguments.
+        varianten.ItemsPanel = new FuncTemplate<Panel?>(BuildVariantenPanel);
+        varianten.ItemTemplate = new FuncDataTemplate<VarianteVm>((_, _) => BuildVarianteVorlage());
+
+        return panel;
+    }
+}

@@ -1,0 +1,26 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Telriro.Core.Katalog;
+
+namespace Telriro.App.ViewModels;
+
+/// <summary>Ein Pfand-Feld — die Platzierung „Zurück" ist eine Variante (§1.3).</summary>
+public sealed record PfandTaste(Artikel Pfand, bool Zurueck, string Text, string Preis);
+
+/// <summary>Ein Schein- oder Reserve-Feld — die aktive Münze ist kein Feld mehr.</summary>
+public sealed record GegebenTaste(decimal Betrag, string Text);
+
+/// <summary>Eine Drucker-Zeile — Anzeige statt bunter Kreise (§3.6; Entscheidung 3).</summary>
+public sealed record DruckerAnzeige(string Name, bool Online, int Offen, string Text)
+{
+    public static DruckerAnzeige Aus(Telriro.Core.Druck.DruckerStatus s) => new(
+        s.Drucker.Name,
+        s.Online,
+        s.Offen,
+        s.Online
+            ? s.Offen > 0 ? $"{s.Drucker.Name} · {s.Offen} offen" : s.Drucker.Name
+            : s.Offen > 0 ? $"{s.Drucker.Name} offline · {s.Offen} warten" : s.Drucker.Name + " offline");
+
+    /// <summary>Fehlerstreifen rot — „Fehler" und „Aus" sind gleich sichtbar (§3.6).</summary>
+    public bool Fehler => !Online;
+}

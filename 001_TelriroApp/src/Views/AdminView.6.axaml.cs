@@ -1,0 +1,83 @@
+/*
+ * Builds one expense-editing grid row in code: a category choice, name and description boxes, a
+ * paid checkbox and a round delete button. The row controls bind to the expense item itself, while
+ * the category list and the delete command come from the enclosing view's DataContext through
+ * ViewModelBinding.
+ */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+
+namespace Telriro.App.Views;
+
+public sealed partial class AdminView : UserControl
+{
+    public AdminView() => AvaloniaXamlLoader.Load(this);
+
+    private static Control BuildExpenseRow()
+    {
+        var row = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("140,160,*,110,60"),
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+
+        var category = new ComboBox();
+        category.Bind(ItemsControl.ItemsSourceProperty, ViewModelBinding("Kategorien"));
+        category.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Kategorie"));
+        row.Children.Add(category);
+
+        var name = new TextBox();
+        Grid.SetColumn(name, 1);
+        name.Bind(TextBox.TextProperty, new Binding("Bezeichnung"));
+        row.Children.Add(name);
+
+        var description = new TextBox();
+        Grid.SetColumn(description, 2);
+        description.Bind(TextBox.TextProperty, new Binding("Beschreibung"));
+        row.Children.Add(description);
+
+        var paid = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
+        Grid.SetColumn(paid, 3);
+        paid.Bind(ToggleButton.IsCheckedProperty, new Binding("Bezahlt"));
+        row.Children.Add(paid);
+
+        var delete = new Button();
+        Grid.SetColumn(delete, 4);
+        delete.Classes.Add("rund");
+        ToolTip.SetTip(delete, "Ausgabe löschen");
+        delete.Bind(Button.CommandProperty, ViewModelBinding("AusgabeLoeschenCommand"));
+        // An empty Binding passes the row's own expense item as the parameter, which tells the
+        // shared command which entry to delete.
+        delete.Bind(Button.CommandParameterProperty, new Binding());
+
+        var cross = new Path
+        {
+            Data = Geometry.Parse("M 0,0 L 12,12 M 12,0 L 0,12"),
+            StrokeThickness = 2.5,
+            StrokeLineCap = PenLineCap.Round,
+            Width = 12,
+            Height = 12
+        };
+        // The stroke tracks the Warnung resource, resolved from the path's place in the tree.
+        cross.Bind(Shape.StrokeProperty, cross.GetResourceObservable("Warnung"));
+        delete.Content = cross;
+        row.Children.Add(delete);
+
+        return row;
+    }
+
+    /// <summary>
+    /// Reads from the nearest UserControl's DataContext, because each row's own DataContext is a
+    /// single expense, not the view model.
+    /// </summary>
+    private static Binding ViewModelBinding(string property) => new($"DataContext.{property}")
+    {
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+    };
+}

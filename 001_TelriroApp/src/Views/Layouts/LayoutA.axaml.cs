@@ -1,0 +1,24 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace Telriro.App.Views.Layouts;
+
+/// <summary>
+/// Layout A: Kopf oben, Bestellspalte rechts (452 px breit), daneben
+/// scrollbar die Gruppen ESSEN, WEINE sowie FLASCHEN · VERKAUF · PFAND.
+/// </summary>
+public sealed class LayoutA : UserControl
+{
+    public LayoutA()
+    {
+        InitializeComponent(true);
+    }
+
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

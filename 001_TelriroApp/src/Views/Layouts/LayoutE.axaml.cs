@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Telriro.App.Views.Layouts;
+
+public sealed partial class LayoutE : UserControl
+{
+    public LayoutE()
+    {
+        InitializeComponent();
+    }
+}

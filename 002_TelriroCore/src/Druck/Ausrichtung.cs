@@ -1,0 +1,3 @@
+namespace Telriro.Core.Druck;
+
+public enum Ausrichtung { Links, Mitte, Rechts }

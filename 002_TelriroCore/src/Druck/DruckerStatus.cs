@@ -1,0 +1,3 @@
+namespace Telriro.Core.Druck;
+
+public sealed record DruckerStatus(Drucker Drucker, bool Online, int Offen, string? LetzterFehler);
