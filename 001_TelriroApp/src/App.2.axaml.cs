@@ -1,8 +1,5 @@
 /*
- * Sets up the desktop app at start. It registers a view template locator and builds the services
- * and the menu database wrapper. It reads the stored database version when the database exists,
- * then hands everything to the main view model of a new main window. Once startup runs, the view
- * model initializes, the tray is attached and an update check begins. BuildKarte builds one tile
+ * BuildKarte builds one tile
  * control in code that serves both dishes and groups by switching visibility through bindings.
  */
 using System;
@@ -15,60 +12,12 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Telriro.App.Services;
 using Telriro.App.ViewModels;
-using Telriro.Core;
-using Telriro.Core.Services;
 
 namespace Telriro.App;
 
 public sealed partial class App : Avalonia.Application
 {
-    public override void OnFrameworkInitializationCompleted()
-    {
-        DataTemplates.Add(new TemplateLocator());
-
-        // Only the classic desktop lifetime gets services and a window; under any other lifetime
-        // just the base call at the end runs.
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            // The 10-second timeout makes a stalled request fail well before HttpClient's default
-            // of 100 seconds; GetState is passed as a delegate, not called here.
-            var felix = new FelixService(
-                new HttpClient { Timeout = TimeSpan.FromSeconds(10) },
-                Path.Combine(GourmetPfade.DatenOrdner, "felix-cache.json"),
-                GourmetEmbeddedProvider.GetState);
-            var updates = new UpdateService();
-            var alerts = new AlertService();
-
-            var db = new GourmetDb();
-            var menuService = new MenuService(db);
-            var dbVm = new DbVersionViewModel();
-            // The version is read only when the database exists, and a null result is stored as an
-            // empty string.
-            if (db.Exists())
-                dbVm.AktuelleVersion = menuService.GetDbVersion() ?? "";
-            dbVm.DbGeandert = true;
-
-            desktop.MainWindow = new MainWindow
-            {
-                DataContext = new MainViewModel(felix, menuService, dbVm, updates, alerts)
-            };
-
-            var vm = desktop.MainWindow.DataContext as MainViewModel;
-            // Initialization is awaited before the tray is attached, and the update task is
-            // started without being awaited, so the handler returns while the check runs.
-            desktop.Startup += async (_, _) =>
-            {
-                await (desktop.MainWindow.DataContext as MainViewModel)!.InitialisiereAsync();
-                vm?.InitializeTray(desktop.MainWindow);
-                updates.CheckForUpdatesAsync();
-            };
-        }
-
-        base.OnFrameworkInitializationCompleted();
-    }
-
     private static Control BuildKarte()
     {
         var panel = new Panel();
@@ -81,15 +30,15 @@ public sealed partial class App : Avalonia.Application
         var artikelKnopf = new Button();
         panel.Children.Add(artikelKnopf);
         artikelKnopf.Classes.Add("karte");
-        artikelKnopf.BindClass("ausverkauft", new Binding("Artikel.IstAusverkauft"), null);
-        artikelKnopf.Bind(Visual.IsVisibleProperty, new Binding("IstArtikel"));
+        artikelKnopf.BindClass("ausverkauft", new Binding("Haupt.Ausverkauft"), null);
+        artikelKnopf.Bind(Visual.IsVisibleProperty, new Binding("Einzeln"));
         // The tile's data context is the item, so the command is looked up on the enclosing
         // window's data context and receives the item's Artikel as its parameter.
-        artikelKnopf.Bind(Button.CommandProperty, new Binding("DataContext.ArtikelWaehlenCommand")
+        artikelKnopf.Bind(Button.CommandProperty, new Binding("DataContext.TippenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         });
-        artikelKnopf.Bind(Button.CommandParameterProperty, new Binding("Artikel"));
+        artikelKnopf.Bind(Button.CommandParameterProperty, new Binding("Haupt"));
 
         var inhalt = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
         artikelKnopf.Content = inhalt;
@@ -107,7 +56,7 @@ public sealed partial class App : Avalonia.Application
 
         var preis = new TextBlock();
         fuss.Children.Add(preis);
-        preis.Bind(TextBlock.TextProperty, new Binding("Artikel.PreisText"));
+        preis.Bind(TextBlock.TextProperty, new Binding("Haupt.Preis"));
         preis.Classes.Add("kartenpreis");
         preis.VerticalAlignment = VerticalAlignment.Bottom;
 
@@ -115,20 +64,20 @@ public sealed partial class App : Avalonia.Application
         fuss.Children.Add(rest);
         Grid.SetColumn(rest, 1);
         rest.Classes.Add("rest");
-        rest.Bind(Visual.IsVisibleProperty, new Binding("Artikel.HatRest"));
+        rest.Bind(Visual.IsVisibleProperty, new Binding("Haupt.HatRest"));
         rest.Margin = new Thickness(0, 0, 6, 0);
         var restText = new TextBlock();
         rest.Child = restText;
-        restText.Bind(TextBlock.TextProperty, new Binding("Artikel.RestText"));
+        restText.Bind(TextBlock.TextProperty, new Binding("Haupt.RestText"));
 
         var badge = new Border();
         fuss.Children.Add(badge);
         Grid.SetColumn(badge, 2);
         badge.Classes.Add("badge");
-        badge.Bind(Visual.IsVisibleProperty, new Binding("Artikel.HatBadge"));
+        badge.Bind(Visual.IsVisibleProperty, new Binding("Haupt.Gewaehlt"));
         var badgeText = new TextBlock();
         badge.Child = badgeText;
-        badgeText.Bind(TextBlock.TextProperty, new Binding("Artikel.BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Haupt.Menge"));
 
         // It is added after the other content and spans both rows, so when IstAusverkauft is true
         // the sold-out overlay is drawn over the whole tile.
@@ -136,13 +85,13 @@ public sealed partial class App : Avalonia.Application
         inhalt.Children.Add(ausverkauft);
         Grid.SetRowSpan(ausverkauft, 2);
         ausverkauft.Classes.Add("ausverkauft");
-        ausverkauft.Bind(Visual.IsVisibleProperty, new Binding("Artikel.IstAusverkauft"));
+        ausverkauft.Bind(Visual.IsVisibleProperty, new Binding("Haupt.Ausverkauft"));
         ausverkauft.Child = new TextBlock { Text = "AUSVERKAUFT" };
 
         var gruppe = new Border();
         panel.Children.Add(gruppe);
         gruppe.Classes.Add("karte");
-        gruppe.Bind(Visual.IsVisibleProperty, new Binding("IstGruppe"));
+        gruppe.Bind(Visual.IsVisibleProperty, new Binding("HatGroessen"));
 
         var gruppenInhalt = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
         gruppe.Child = gruppenInhalt;
@@ -170,10 +119,10 @@ public sealed partial class App : Avalonia.Application
         Grid.SetRow(varianten, 1);
         varianten.Bind(ItemsControl.ItemsSourceProperty, new Binding("Varianten"));
         varianten.Margin = new Thickness(0, 8, 0, 0);
-        // Each variant list gets its panel from BuildVariantenPanel, and each VarianteVm item gets
+        // Each variant list gets its panel from BuildKachelPanel, and each VarianteVm item gets
         // a fresh control from BuildVarianteVorlage, which ignores the data arguments.
-        varianten.ItemsPanel = new FuncTemplate<Panel?>(BuildVariantenPanel);
-        varianten.ItemTemplate = new FuncDataTemplate<VarianteVm>((_, _) => BuildVarianteVorlage());
+        varianten.ItemsPanel = new FuncTemplate<Panel?>(BuildKachelPanel);
+        varianten.ItemTemplate = new FuncDataTemplate<VarianteVm>((_, _) => BuildArtikelKachel());
 
         return panel;
     }

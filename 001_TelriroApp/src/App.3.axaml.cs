@@ -27,11 +27,11 @@ public sealed partial class App : Avalonia.Application
         raster.Children.Add(texte);
 
         var titel = new TextBlock { FontSize = 17, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap };
-        titel.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
+        titel.Bind(TextBlock.TextProperty, new Binding("Name"));
         texte.Children.Add(titel);
 
         var hinweis = new TextBlock { FontSize = 13 };
-        hinweis.Bind(TextBlock.TextProperty, new Binding("Hinweis"));
+        hinweis.Bind(TextBlock.TextProperty, new Binding("Info"));
         hinweis.Bind(TextBlock.ForegroundProperty, hinweis.GetResourceObservable("Text2"));
         texte.Children.Add(hinweis);
 
@@ -43,7 +43,7 @@ public sealed partial class App : Avalonia.Application
         var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         stepper.Child = knoepfe;
 
-        knoepfe.Children.Add(StepperKnopf("−", "WenigerCommand"));
+        knoepfe.Children.Add(StepperKnopf("−", "MinusCommand"));
 
         var menge = new TextBlock
         {
@@ -56,7 +56,8 @@ public sealed partial class App : Avalonia.Application
         menge.Bind(TextBlock.TextProperty, new Binding("Menge"));
         knoepfe.Children.Add(menge);
 
-        knoepfe.Children.Add(StepperKnopf("+", "MehrCommand"));
+        knoepfe.Children.Add(StepperKnopf("+", "PlusCommand"));
+        knoepfe.Children.Add(StepperKnopf("×", "EntfernenCommand"));
 
         var betrag = new TextBlock
         {
@@ -66,7 +67,7 @@ public sealed partial class App : Avalonia.Application
             TextAlignment = TextAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        betrag.Bind(TextBlock.TextProperty, new Binding("Betrag"));
+        betrag.Bind(TextBlock.TextProperty, new Binding("Summe"));
         Grid.SetColumn(betrag, 2);
         raster.Children.Add(betrag);
 
@@ -103,12 +104,12 @@ public sealed partial class App : Avalonia.Application
         inhalt.Children.Add(punkt);
 
         var name = new TextBlock { FontSize = 14, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Text"));
         inhalt.Children.Add(name);
 
         return pille;
     }
 
     private static IDataTemplate PfandTasteVorlage() =>
-        new FuncDataTemplate<PfandTaste>((_, _) => PfandTasteErstellen());
+        new FuncDataTemplate<PfandTaste>((_, _) => ErstellePfandTaste());
 }

@@ -11,26 +11,11 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Telriro.App.ViewModels;
 using Telriro.App.Views;
-using Telriro.Core;
 
 namespace Telriro.App;
 
 public sealed partial class App : Avalonia.Application
 {
-    public override void Initialize() => AvaloniaXamlLoader.Load(this);
-
-    public override async void OnFrameworkInitializationCompleted()
-    {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            await PreferenzStore.InitialisiereAsync();   // Theme uses a compiled binding → set Theme BEFORE creating windows
-            ThemeLoader.ThemeName = PreferenzStore.Instanz.ThemeName;
-            var vm = new MainViewModel();
-            desktop.MainWindow = new MainWindow { DataContext = vm };
-        }
-        base.OnFrameworkInitializationCompleted();
-    }
-
     /// <summary>
     /// Pfand-Taste: Bezeichnung fett, darunter gedämpft der Betrag; Höhe aus der
     /// Ressource "PfandHoehe". Befehl vom MainViewModel des Fensters, Parameter ist der Eintrag.
@@ -40,7 +25,7 @@ public sealed partial class App : Avalonia.Application
         var taste = new Button();
         taste.Classes.Add("pfand");
         taste.Bind(Layoutable.HeightProperty, taste.GetResourceObservable("PfandHoehe"));
-        taste.Bind(Button.CommandProperty, FensterBefehl("PfandCommand"));
+        taste.Bind(Button.CommandProperty, FensterBefehl("PfandBuchenCommand"));
         taste.Bind(Button.CommandParameterProperty, new Binding());
 
         var bezeichnung = new TextBlock { FontSize = 15, FontWeight = FontWeight.Bold };
@@ -60,8 +45,8 @@ public sealed partial class App : Avalonia.Application
     {
         var taste = new Button();
         taste.Classes.Add("gegeben");
-        taste.Bind(ContentControl.ContentProperty, new Binding("Anzeige"));
-        taste.Bind(Button.CommandProperty, FensterBefehl("GegebenCommand"));
+        taste.Bind(ContentControl.ContentProperty, new Binding("Text"));
+        taste.Bind(Button.CommandProperty, FensterBefehl("GegebenWaehlenCommand"));
         taste.Bind(Button.CommandParameterProperty, new Binding());
         return taste;
     }
@@ -74,7 +59,7 @@ public sealed partial class App : Avalonia.Application
     {
         var tab = new Button();
         tab.Classes.Add("tab");
-        tab.BindClass("aktiv", new Binding("IstAktiv"), null);
+        tab.BindClass("aktiv", new Binding("Aktiv"), null);
         tab.Bind(Button.CommandProperty, FensterBefehl("BereichWaehlenCommand"));
         tab.Bind(Button.CommandParameterProperty, new Binding());
 

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using Telriro.App.Dienste;
@@ -17,6 +18,14 @@ public sealed partial class App : Avalonia.Application
 
     public override void OnFrameworkInitializationCompleted()
     {
+        // Die Vorlagen, die die Ansichten als StaticResource nennen.
+        Resources["GruppeKarte"] = new FuncDataTemplate<GruppeVm>((_, _) => BuildKarte());
+        Resources["PfandKnopf"] = PfandTasteVorlage();
+        Resources["BereichTab"] = BereichVorlage();
+        Resources["DruckerPille"] = DruckerAnzeigeVorlage();
+        Resources["BonZeileVorlage"] = BuildBonZeileTemplate();
+        Resources["GegebenKnopf"] = GegebenVorlage();
+
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             var demo = desktop.Args?.Contains("--demo") == true;

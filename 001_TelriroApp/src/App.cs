@@ -11,10 +11,8 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Telriro.App.Services;
 using Telriro.App.ViewModels;
 using Telriro.App.Views;
-using Telriro.Core.Models;
 using Velopack;
 using Velopack.Sources;
 
@@ -35,11 +33,11 @@ public sealed partial class App : Application
         button.Classes.Add("chip");
         // The "gewaehlt" and "ausverkauft" classes switch on and off with the item's flags, so
         // styles can target those states.
-        button.BindClass("gewaehlt", new Binding("IstGewaehlt"), null);
-        button.BindClass("ausverkauft", new Binding("IstAusverkauft"), null);
+        button.BindClass("gewaehlt", new Binding("Gewaehlt"), null);
+        button.BindClass("ausverkauft", new Binding("Ausverkauft"), null);
         // The tile's own DataContext is the article, so this binding climbs to the enclosing
         // Window and reads the command from the Window's DataContext.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.ArtikelWaehlenCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.TippenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -59,7 +57,7 @@ public sealed partial class App : Application
             Opacity = 0.75,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Bezeichnung"));
         inhalt.Children.Add(name);
 
         // Price and sold-out text overlap in one Panel cell, and their opposite IsVisible bindings
@@ -73,8 +71,8 @@ public sealed partial class App : Application
             FontWeight = FontWeight.ExtraBold,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        preis.Bind(TextBlock.TextProperty, new Binding("PreisText"));
-        preis.Bind(Visual.IsVisibleProperty, new Binding("!IstAusverkauft"));
+        preis.Bind(TextBlock.TextProperty, new Binding("Preis"));
+        preis.Bind(Visual.IsVisibleProperty, new Binding("!Ausverkauft"));
         preisBereich.Children.Add(preis);
 
         var ausverkauft = new TextBlock
@@ -84,7 +82,7 @@ public sealed partial class App : Application
             FontWeight = FontWeight.ExtraBold,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        ausverkauft.Bind(Visual.IsVisibleProperty, new Binding("IstAusverkauft"));
+        ausverkauft.Bind(Visual.IsVisibleProperty, new Binding("Ausverkauft"));
         preisBereich.Children.Add(ausverkauft);
 
         var bestand = new TextBlock
@@ -93,8 +91,8 @@ public sealed partial class App : Application
             FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        bestand.Bind(TextBlock.TextProperty, new Binding("BestandText"));
-        bestand.Bind(Visual.IsVisibleProperty, new Binding("ZeigeBestand"));
+        bestand.Bind(TextBlock.TextProperty, new Binding("RestText"));
+        bestand.Bind(Visual.IsVisibleProperty, new Binding("HatRest"));
         inhalt.Children.Add(bestand);
 
         return button;
@@ -104,6 +102,6 @@ public sealed partial class App : Application
     {
         // The lambda ignores both arguments, so every receipt line gets its content from
         // BuildBonZeileInhalt alone.
-        return new FuncDataTemplate<BonZeile>((zeile, _) => BuildBonZeileInhalt());
+        return new FuncDataTemplate<BonZeile>((zeile, _) => BonzeileErstellen());
     }
 }

@@ -2,7 +2,7 @@
  * Defines the contract between the user interface and the order service. Each piece of state the
  * interface reads (catalogue, master data, stock, printer status) is a property, and most have a
  * matching change event. After the save method for master data or stock runs, the event tells the
- * interface to read the property again. Print and backup calls do not throw on failure: they
+ * interface to read the property again. Print calls do not throw on failure: they
  * return an error text, or null on success. The pickup number comes from NaechsteNummer, and
  * Abschliessen takes the order with an optional pager.
  */
@@ -92,6 +92,6 @@ public interface IBestellDienst
     /// Abholschein.</summary>
     void Nachdrucken(int nummer, bool nurAbholschein);
 
-    /// <summary>Sichert die Daten; null bei Erfolg, sonst Fehlertext.</summary>
+    /// <summary>Sichert die Daten; liefert die geschriebenen Dateien, je eine Zeile, und wirft bei Fehlern.</summary>
     string? Sichern();
 }

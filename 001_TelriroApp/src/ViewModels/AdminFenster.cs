@@ -22,7 +22,7 @@ public sealed partial class BonZeileAdmin(BonEintrag bon, string zeit, string be
     public string Zeit { get; } = zeit;
     public string Betrag { get; } = betrag;
     public string Titel => $"Nr. {Bon.Nummer}" + (Bon.Pager is { } p ? $" · Pager {p}" : "");
-    public bool Storniert => Bon.Storniert;
+    public bool IstStorniert => Bon.Storniert;
     public bool Stornierbar => !Bon.Storniert;
 
     /// <summary>Der Storno-Knopf: scharf geschaltet wird aus „Storno" die Frage
@@ -36,7 +36,7 @@ public sealed partial class BonZeileAdmin(BonEintrag bon, string zeit, string be
 /// Eine Zeile der Statistik-Karte des Admin-Vollbilds — je Artikel Name/Kategorie,
 /// Menge + Umsatz und der Mengenbalken.
 /// </summary>
-public sealed record StatistikZeile(string Name, string Kategorie, int Menge, string Umsatz, double Balken);
+public sealed record StatistikZeile(string Bezeichnung, string Hinweis, int Anzahl, string Umsatz, double Balkenbreite);
 
 /// <summary>
 /// Eine Artikel-Zeile der <b>Artikel-Bearbeitung</b> im Admin-Vollbild: die Felder

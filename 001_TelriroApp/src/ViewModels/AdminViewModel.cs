@@ -1,5 +1,5 @@
 /*
- * Holds editable drafts of articles, printers and print routes, plus the admin view model that
+ * Holds the admin view model over the drafts of articles, printers and print routes, that
  * fills them from the service's master data and writes them back. Each draft keeps raw text-box
  * strings and only turns into a core record in its Try method, so input is checked at save time
  * rather than while typing. Speichern runs every draft through validation, gathers all errors, and
@@ -17,137 +17,6 @@ using Telriro.Core.Druck;
 using Telriro.Core.Katalog;
 
 namespace Telriro.App.ViewModels;
-
-/// <summary>Zeilen-Entwürfe: veränderbar, statt nackter Core-Records.</summary>
-public sealed partial class ArtikelBearbeiten : ObservableObject
-{
-    /// <summary>
-    /// All fields are plain strings holding whatever was typed, so editing never fails; they are
-    /// parsed only in TryArtikel.
-    /// </summary>
-    public string Nummer { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-    public string Preis { get; set; } = string.Empty;
-    public string Kategorie { get; set; } = "E";
-    public string Position { get; set; } = "10";
-
-    /// <summary>
-    /// The price is written with "0.00" in the current culture, so the separator may be a comma or
-    /// a dot; TryArtikel accepts both.
-    /// </summary>
-    public static ArtikelBearbeiten Aus(Artikel a) => new()
-    {
-        Nummer = a.Nummer.ToString(),
-        Name = a.Name,
-        Preis = a.Preis.ToString("0.00"),
-        Kategorie = a.Kategorie,
-        Position = a.Position.ToString(),
-    };
-
-    /// <summary>
-    /// Checks run in the order number, name, price, and the first failure returns its message; on
-    /// failure ergebnis is default, so callers must check the return value.
-    /// </summary>
-    public bool TryArtikel(out Artikel ergebnis, out string? fehler)
-    {
-        ergebnis = default!;
-        if (!int.TryParse(Nummer, out var n) || n <= 0)
-        {
-            fehler = $"„{Name}“: Nummer fehlt oder ist ungültig";
-            return false;
-        }
-
-        if (Name.Trim().Length == 0)
-        {
-            fehler = $"Artikel {n}: ohne Namen geht es nicht";
-            return false;
-        }
-
-        // Commas become dots before an invariant parse, so "2,50" and "2.50" both give 2.50;
-        // negative prices are rejected.
-        if (!decimal.TryParse(Preis.Replace(',', '.'),
-            NumberStyles.Number, CultureInfo.InvariantCulture, out var preis) || preis < 0)
-        {
-            fehler = $"{Name}: Preis ist ungültig";
-            return false;
-        }
-
-        // A position that does not parse is quietly stored as 0 instead of being reported.
-        if (!int.TryParse(Position, out var pos))
-        {
-            pos = 0;
-        }
-
-        // Name and category are trimmed, and the category is upper-cased, so " g" becomes "G".
-        ergebnis = new Artikel(n, Name.Trim(), preis, Kategorie.Trim().ToUpperInvariant(), pos);
-        fehler = null;
-        return true;
-    }
-}
-
-public sealed partial class DruckerBearbeiten : ObservableObject
-{
-    public string Id { get; set; } = string.Empty;
-    public string Name { get; set; } = string.Empty;
-    public string Host { get; set; } = string.Empty;
-    public string Port { get; set; } = "9100";
-    public string Zeichen { get; set; } = "48";
-    [ObservableProperty] public partial string? Status { get; set; }
-
-    public static DruckerBearbeiten Aus(Drucker d) => new()
-    {
-        Id = d.Id,
-        Name = d.Name,
-        Host = d.Host,
-        Port = d.Port.ToString(),
-        Zeichen = d.Zeichen.ToString(),
-    };
-
-    /// <summary>
-    /// Id, name and host must be non-blank after trimming, the port must lie in 1..65535 and the
-    /// line width must be at least 20; for example, port "0" or width "19" fails.
-    /// </summary>
-    public bool TryDrucker(out Drucker ergebnis, out string? fehler)
-    {
-        ergebnis = default!;
-        if (Id.Trim().Length == 0 || Name.Trim().Length == 0 || Host.Trim().Length == 0)
-        {
-            fehler = "Drucker: Kürzel, Name und Adresse gehören alle hin";
-            return false;
-        }
-
-        if (!int.TryParse(Port, out var port) || port is < 1 or > 65535)
-        {
-            fehler = $"Drucker {Name}: Port muss zwischen 1 und 65535 liegen";
-            return false;
-        }
-
-        if (!int.TryParse(Zeichen, out var zeichen) || zeichen < 20)
-        {
-            fehler = $"Drucker {Name}: Zeichenbreite muss mindestens 20 sein (Standard 48)";
-            return false;
-        }
-
-        ergebnis = new Drucker(Id.Trim(), Name.Trim(), Host.Trim(), port, zeichen);
-        fehler = null;
-        return true;
-    }
-}
-
-public sealed partial class AusgabeBearbeiten : ObservableObject
-{
-    /// <summary>
-    /// Has no validation of its own; Speichern trims these fields, upper-cases the category and
-    /// checks that DruckerId names a valid printer.
-    /// </summary>
-    public string Kategorie { get; set; } = "E";
-    public string DruckerId { get; set; } = string.Empty;
-    public string Titel { get; set; } = string.Empty;
-    public bool JeStueck { get; set; }
-}
-
-/// <summary>Ein Tag in der Auswahlliste.</summary>
-public sealed record TagAuswahl(DateOnly Tag, string Beschriftung, bool IstGewaehlt);
 
 /// <summary>Verwaltungsoberfläche: Tagesstatistik, Bons, Stammdaten, Drucker und Einstellungen.</summary>
 public sealed partial class AdminViewModel : ObservableObject
@@ -184,22 +53,22 @@ public sealed partial class AdminViewModel : ObservableObject
     /// <summary>
     /// Inverse of NurStatistik, so the view can bind to either flag.
     /// </summary>
-    public bool Voll => !NurStatistik;
+    public bool IstChef => !NurStatistik;
 
     /// <summary>
     /// The notifications switch the Zeige flags along with Tab; a value not in the list shows no
     /// panel at all.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ZeigeStatistik), nameof(ZeigeArtikel),
-        nameof(ZeigeDrucker), nameof(ZeigeEinstellungen), nameof(ZeigeBons))]
+    [NotifyPropertyChangedFor(nameof(StatistikAktiv), nameof(ArtikelAktiv),
+        nameof(DruckerAktiv), nameof(EinstellungenAktiv), nameof(BonsAktiv))]
     public partial string Tab { get; set; } = "statistik";
 
-    public bool ZeigeStatistik => Tab == "statistik";
-    public bool ZeigeArtikel => Tab == "artikel";
-    public bool ZeigeDrucker => Tab == "drucker";
-    public bool ZeigeEinstellungen => Tab == "einstellungen";
-    public bool ZeigeBons => Tab == "bons";
+    public bool StatistikAktiv => Tab == "statistik";
+    public bool ArtikelAktiv => Tab == "artikel";
+    public bool DruckerAktiv => Tab == "drucker";
+    public bool EinstellungenAktiv => Tab == "einstellungen";
+    public bool BonsAktiv => Tab == "bons";
 
     [ObservableProperty] public partial TagesStatistik? Statistik { get; set; }
     [ObservableProperty] public partial DateOnly? GewaehlterTag { get; set; }

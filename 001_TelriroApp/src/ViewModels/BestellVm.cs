@@ -88,14 +88,14 @@ public sealed partial class BereichVm : ObservableObject
         IReadOnlyList<GruppeVm> gruppen)
     {
         Schluessel = schluessel;
-        Titel = titel;
+        Name = titel;
         Hinweis = hinweis;
         Farbe = farbe;
         Gruppen = gruppen;
     }
 
     public string Schluessel { get; }
-    public string Titel { get; }
+    public string Name { get; }
     public string Hinweis { get; }
     public IBrush Farbe { get; }
     public IReadOnlyList<GruppeVm> Gruppen { get; }

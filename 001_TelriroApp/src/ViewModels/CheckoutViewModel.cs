@@ -5,7 +5,7 @@ using Telriro.Core.Katalog;
 namespace Telriro.App.ViewModels;
 
 /// <summary>Ein Pfand-Feld — die Platzierung „Zurück" ist eine Variante (§1.3).</summary>
-public sealed record PfandTaste(Artikel Pfand, bool Zurueck, string Text, string Preis);
+public sealed record PfandTaste(Artikel Pfand, bool Zurueck, string Bezeichnung, string BetragText);
 
 /// <summary>Ein Schein- oder Reserve-Feld — die aktive Münze ist kein Feld mehr.</summary>
 public sealed record GegebenTaste(decimal Betrag, string Text);

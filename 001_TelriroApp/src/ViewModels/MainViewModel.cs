@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Armed state of the two-tap "clear all". Aendern disarms it on any order change.
     /// </summary>
     [ObservableProperty]
-    private bool _loeschenScharf;
+    private bool _leerenBestaetigen;
     [ObservableProperty]
     private IReadOnlyList<DruckerAnzeige> _drucker = [];
     [ObservableProperty]
@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _meldungIstFehler;
     [ObservableProperty]
-    private IReadOnlyList<PfandTaste> _pfand = [];
+    private IReadOnlyList<PfandTaste> _pfandArtikel = [];
     [ObservableProperty]
     private Layout _layout;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HatAdmin))]
@@ -224,6 +224,8 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    public bool HatRueckgeld => Gegeben is not null;
+    public bool HatPager => Pager is not null;
     public bool HatMeldung => Meldung is not null;
     public bool HatAdmin => Admin != null;
     public bool HatUpdate => UpdateVersion is not null;
@@ -450,10 +452,10 @@ public sealed partial class MainViewModel : ObservableObject
     private void Rueckgaengig() => Aendern(Bestellung.LetzteRueckgaengig());
 
     [RelayCommand]
-    private void AllesLoeschen()
+    private void Leeren()
     {
         // The first tap only arms. The second one clears the order and the pager.
-        if (!LoeschenScharf) { LoeschenScharf = true; return; }
+        if (!LeerenBestaetigen) { LeerenBestaetigen = true; return; }
         Aendern(Bestellung.Leer);
         Pager = null;
     }
@@ -582,7 +584,7 @@ public sealed partial class MainViewModel : ObservableObject
         // rebuild, falling back to the first area.
         string? aktiv = AktiverBereich?.Schluessel;
         Bereiche = BereicheBilden();
-        Pfand = [.. _katalog.PfandArtikel().SelectMany(p => new[]
+        PfandArtikel = [.. _katalog.PfandArtikel().SelectMany(p => new[]
         {
             new PfandTaste(p, false, $"{PfandArt(p)} +", Geld(p.Preis)),
             new PfandTaste(p, true, $"{PfandArt(p)} zurück", "−" + Geld(p.Preis))
@@ -600,7 +602,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Any order change clears the cash given, because the change shown would no longer match
         // the total.
         GegebenEingabe = string.Empty;
-        LoeschenScharf = false;
+        LeerenBestaetigen = false;
         // Mengen an den Kacheln nachführen
         foreach (var v in _varianten.Values)
             v.Menge = neu.Positionen.FirstOrDefault(p => p.Artikel == v.Artikel)?.Menge ?? 0;

@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
-using Telriro.Core.Layouts;
 
 namespace Telriro.App.ViewModels;
 

@@ -14,6 +14,8 @@ namespace Telriro.App.Views;
 
 public sealed partial class AdminView : UserControl
 {
+    private void InitializeComponent() => InitializeComponent(null!, this);
+
     private static void InitializeComponent(IServiceProvider _, AdminView adminView)
     {
         adminView[!TemplatedControl.BackgroundProperty] = new DynamicResourceExtension("Hintergrund");
@@ -107,12 +109,12 @@ public sealed partial class AdminView : UserControl
                                     {
                                         Classes = { "primaer" }, MinHeight = 48, Padding = new Thickness(22, 0, 22, 0), FontSize = 17, Content = "Speichern",
                                         [!Visual.IsVisibleProperty] = new Binding("IstChef"),
-                                        [!Button.CommandProperty] = new Binding("ArtikelSpeichernCommand")
+                                        [!Button.CommandProperty] = new Binding("SpeichernCommand")
                                     },
                                     new Button
                                     {
                                         Classes = { "aktion" }, MinHeight = 48, Padding = new Thickness(22, 0, 22, 0), Content = "Zur Kasse",
-                                        [!Button.CommandProperty] = new Binding("ZurKasseCommand")
+                                        [!Button.CommandProperty] = new Binding("SchliessenCommand")
                                     }
                                 }
                             }
@@ -122,7 +124,7 @@ public sealed partial class AdminView : UserControl
                 new Border
                 {
                     [DockPanel.DockProperty] = Dock.Top,
-                    [!Visual.IsVisibleProperty] = new Binding("ZeigeMeldung"),
+                    [!Visual.IsVisibleProperty] = new Binding("HatMeldung"),
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("Dunkel"),
                     Padding = new Thickness(24, 10, 24, 10),
                     Child = new Grid
@@ -165,8 +167,8 @@ public sealed partial class AdminView : UserControl
                                     {
                                         Content = new ItemsControl
                                         {
-                                            [!ItemsControl.ItemsSourceProperty] = new Binding("Tags"),
-                                            ItemTemplate = new FuncDataTemplate<TagAuswahl>((_, _) => TagVorlage())
+                                            [!ItemsControl.ItemsSourceProperty] = new Binding("TagListe"),
+                                            ItemTemplate = new FuncDataTemplate<TagAuswahl>((_, _) => ErstelleAnsichtsknopf())
                                         }
                                     }
                                 },
@@ -179,10 +181,10 @@ public sealed partial class AdminView : UserControl
                                             [DockPanel.DockProperty] = Dock.Top, Columns = 4, Margin = new Thickness(0, 0, -12, 18),
                                             Children =
                                             {
-                                                Kennzahl("Bestellungen", "ZahlBons"),
-                                                Kennzahl("Stück", "ZahlStueck"),
-                                                Kennzahl("Umsatz (ohne Pfand)", "ZahlUmsatz"),
-                                                Kennzahl("Pfand-Saldo", "ZahlPfand")
+                                                Kennzahl("Bestellungen", "BestellungenText"),
+                                                Kennzahl("Stück", "StueckText"),
+                                                Kennzahl("Umsatz (ohne Pfand)", "UmsatzText"),
+                                                Kennzahl("Pfand-Saldo", "PfandText")
                                             }
                                         },
                                         new StackPanel
@@ -191,7 +193,7 @@ public sealed partial class AdminView : UserControl
                                             Children =
                                             {
                                                 Aktion("Tagesabschluss drucken", "TagesabschlussDruckenCommand"),
-                                                Aktion("Als CSV exportieren (Dokumente)", "StatistikExportierenCommand")
+                                                Aktion("Als CSV exportieren (Dokumente)", "ExportierenCommand")
                                             }
                                         },
                                         Karte(new Thickness(20, 14, 20, 14), new DockPanel
@@ -216,8 +218,8 @@ public sealed partial class AdminView : UserControl
                                                 {
                                                     Content = new ItemsControl
                                                     {
-                                                        [!ItemsControl.ItemsSourceProperty] = new Binding("Statistik"),
-                                                        ItemTemplate = new FuncDataTemplate<StatistikZeile>((_, _) => StatistikVorlage())
+                                                        [!ItemsControl.ItemsSourceProperty] = new Binding("StatistikZeilen"),
+                                                        ItemTemplate = new FuncDataTemplate<StatistikZeile>((_, _) => ErstelleKennzahlzeile())
                                                     }
                                                 }
                                             }
@@ -245,7 +247,7 @@ public sealed partial class AdminView : UserControl
                                         Content = new ItemsControl
                                         {
                                             [!ItemsControl.ItemsSourceProperty] = new Binding("Bons"),
-                                            ItemTemplate = new FuncDataTemplate<BonZeileAdmin>((_, _) => BonVorlage())
+                                            ItemTemplate = new FuncDataTemplate<BonZeileAdmin>((_, _) => ErstelleBestellZeile())
                                         }
                                     }
                                 }
@@ -291,7 +293,7 @@ public sealed partial class AdminView : UserControl
                                             Content = new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Artikel"),
-                                                ItemTemplate = new FuncDataTemplate<ArtikelBearbeiten>((_, _) => ArtikelVorlage())
+                                                ItemTemplate = new FuncDataTemplate<ArtikelBearbeiten>((_, _) => ArtikelZeileErstellen())
                                             }
                                         }
                                     }
@@ -335,7 +337,7 @@ public sealed partial class AdminView : UserControl
                                             new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Drucker"),
-                                                ItemTemplate = new FuncDataTemplate<DruckerBearbeiten>((_, _) => DruckerVorlage())
+                                                ItemTemplate = new FuncDataTemplate<DruckerBearbeiten>((_, _) => DruckerZeileErstellen())
                                             }
                                         }
                                     }),
@@ -383,7 +385,7 @@ public sealed partial class AdminView : UserControl
                                             new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Ausgaben"),
-                                                ItemTemplate = new FuncDataTemplate<AusgabeBearbeiten>((_, _) => AusgabeVorlage())
+                                                ItemTemplate = new FuncDataTemplate<AusgabeBearbeiten>((_, _) => BuildExpenseRow())
                                             }
                                         }
                                     })
@@ -404,11 +406,11 @@ public sealed partial class AdminView : UserControl
                                         Titel("Kopfzeilen auf dem Abholschein"),
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("GeschaeftsName"), Watermark = "z. B. Lindenhof"
+                                            [!TextBox.TextProperty] = new Binding("Kopfzeile1"), Watermark = "z. B. Lindenhof"
                                         },
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("GeschaeftsZeile"), Watermark = "z. B. www.lindenhof.example"
+                                            [!TextBox.TextProperty] = new Binding("Kopfzeile2"), Watermark = "z. B. www.lindenhof.example"
                                         }
                                     }
                                 }),
@@ -425,7 +427,7 @@ public sealed partial class AdminView : UserControl
                                         },
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("NeuePin"), PasswordChar = '•', Watermark = "Neue Admin-PIN (mind. 4 Ziffern)"
+                                            [!TextBox.TextProperty] = new Binding("NeueAdminPin"), PasswordChar = '•', Watermark = "Neue Admin-PIN (mind. 4 Ziffern)"
                                         },
                                         new TextBox
                                         {
@@ -446,9 +448,9 @@ public sealed partial class AdminView : UserControl
                                         },
                                         new TextBox
                                         {
-                                            [!TextBox.TextProperty] = new Binding("SicherungsOrdner"), Watermark = "Zusatzordner, z. B. E:\\Telriro-Sicherung"
+                                            [!TextBox.TextProperty] = new Binding("SicherungZusatz"), Watermark = "Zusatzordner, z. B. E:\\Telriro-Sicherung"
                                         },
-                                        Aktion("Jetzt sichern", "SicherungJetztCommand")
+                                        Aktion("Jetzt sichern", "JetztSichernCommand")
                                     }
                                 }),
                                 Karte(new Thickness(20, 16, 20, 16), new StackPanel
@@ -470,18 +472,18 @@ public sealed partial class AdminView : UserControl
                                         new StackPanel
                                         {
                                             Orientation = Orientation.Horizontal, Spacing = 10,
-                                            [!Visual.IsVisibleProperty] = FensterBindung("UpdateVerfuegbar"),
+                                            [!Visual.IsVisibleProperty] = FensterBindung("HatUpdate"),
                                             Children =
                                             {
                                                 new TextBlock
                                                 {
-                                                    [!TextBlock.TextProperty] = FensterBindung("UpdateText", "Bereit: {0}"),
+                                                    [!TextBlock.TextProperty] = FensterBindung("UpdateVersion", "Bereit: {0}"),
                                                     FontSize = 16, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center
                                                 },
                                                 new Button
                                                 {
                                                     Classes = { "aktion", "klein" }, Content = "Jetzt neu starten",
-                                                    [!Button.CommandProperty] = FensterBindung("UpdateAnwendenCommand")
+                                                    [!Button.CommandProperty] = FensterBindung("JetztAktualisierenCommand")
                                                 }
                                             }
                                         }
@@ -501,7 +503,7 @@ public sealed partial class AdminView : UserControl
         {
             Classes = { "tab" },
             Content = text,
-            [!Button.CommandProperty] = new Binding("WechselnCommand"),
+            [!Button.CommandProperty] = new Binding("TabWaehlenCommand"),
             CommandParameter = parameter
         };
         reiter.BindClass("aktiv", new Binding(aktivPfad), null);

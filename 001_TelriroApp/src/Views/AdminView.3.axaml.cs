@@ -10,11 +10,6 @@ namespace Telriro.App.Views;
 
 public sealed partial class AdminView : UserControl
 {
-    public AdminView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Vorlage für einen Umschaltknopf einer Ansicht.
     /// </summary>
@@ -37,9 +32,9 @@ public sealed partial class AdminView : UserControl
             CornerRadius = new CornerRadius(12)
         };
         knopf.Classes.Add("tab");
-        knopf.BindClass("aktiv", new Binding("IstAktiv"), null);
-        knopf.Bind(ContentControl.ContentProperty, new Binding("Titel"));
-        knopf.Bind(Button.CommandProperty, new Binding("DataContext.AnsichtWaehlenCommand")
+        knopf.BindClass("aktiv", new Binding("Gewaehlt"), null);
+        knopf.Bind(ContentControl.ContentProperty, new Binding("Text"));
+        knopf.Bind(Button.CommandProperty, new Binding("DataContext.TagAuswaehlenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -78,7 +73,7 @@ public sealed partial class AdminView : UserControl
         balken.Bind(Layoutable.WidthProperty, new Binding("Balkenbreite"));
         zeile.Children.Add(balken);
 
-        var anteil = ErstelleWerttext("Anteilanzeige", 4, 16, FontWeight.Bold);
+        var anteil = ErstelleWerttext("Umsatz", 4, 16, FontWeight.Bold);
         anteil.HorizontalAlignment = HorizontalAlignment.Right;
         zeile.Children.Add(anteil);
 

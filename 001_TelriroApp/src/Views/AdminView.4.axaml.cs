@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Telriro.App.ViewModels;
@@ -32,7 +33,7 @@ public sealed partial class AdminView : UserControl
         raster.Children.Add(kopf);
 
         var nummer = new TextBlock { FontSize = 17, FontWeight = FontWeight.ExtraBold };
-        nummer.Bind(TextBlock.TextProperty, new Binding("Nummer"));
+        nummer.Bind(TextBlock.TextProperty, new Binding("Titel"));
         kopf.Children.Add(nummer);
 
         var storniert = new TextBlock { Text = "storniert", FontSize = 13, FontWeight = FontWeight.Bold };
@@ -42,7 +43,7 @@ public sealed partial class AdminView : UserControl
 
         var abholung = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(abholung, 1);
-        abholung.Bind(TextBlock.TextProperty, new Binding("Abholzeit"));
+        abholung.Bind(TextBlock.TextProperty, new Binding("Zeit"));
         abholung.Classes.Add("hinweis");
         raster.Children.Add(abholung);
 
@@ -54,7 +55,7 @@ public sealed partial class AdminView : UserControl
             Margin = new Thickness(0, 0, 12, 0),
         };
         Grid.SetColumn(kunde, 2);
-        kunde.Bind(TextBlock.TextProperty, new Binding("Kunde.Name"));
+        kunde.Bind(TextBlock.TextProperty, new Binding("Bon.Kurz"));
         raster.Children.Add(kunde);
 
         var summe = new TextBlock
@@ -66,7 +67,7 @@ public sealed partial class AdminView : UserControl
             Margin = new Thickness(0, 0, 14, 0),
         };
         Grid.SetColumn(summe, 3);
-        summe.Bind(TextBlock.TextProperty, new Binding("Summe"));
+        summe.Bind(TextBlock.TextProperty, new Binding("Betrag"));
         raster.Children.Add(summe);
 
         var aktionen = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -76,14 +77,14 @@ public sealed partial class AdminView : UserControl
         var abholschein = new Button { Content = "Abholschein" };
         abholschein.Classes.Add("aktion");
         abholschein.Classes.Add("klein");
-        abholschein.Bind(Button.CommandProperty, AnsichtBindung("AbholscheinDruckenCommand"));
+        abholschein.Bind(Button.CommandProperty, AnsichtBindung("NachdruckAbholscheinCommand"));
         abholschein.Bind(Button.CommandParameterProperty, new Binding());
         aktionen.Children.Add(abholschein);
 
         var alleZettel = new Button { Content = "Alle Zettel" };
         alleZettel.Classes.Add("aktion");
         alleZettel.Classes.Add("klein");
-        alleZettel.Bind(Button.CommandProperty, AnsichtBindung("AlleZettelDruckenCommand"));
+        alleZettel.Bind(Button.CommandProperty, AnsichtBindung("NachdruckAlleCommand"));
         alleZettel.Bind(Button.CommandParameterProperty, new Binding());
         aktionen.Children.Add(alleZettel);
 
@@ -91,10 +92,10 @@ public sealed partial class AdminView : UserControl
         stornieren.Classes.Add("aktion");
         stornieren.Classes.Add("klein");
         stornieren.Classes.Add("gefahr");
-        stornieren.BindClass("scharf", new Binding("IstScharf"), null);
+        stornieren.BindClass("scharf", new Binding("StornoScharf"), null);
         stornieren.Bind(ContentControl.ContentProperty, new Binding("StornoText"));
-        stornieren.Bind(Visual.IsVisibleProperty, new Binding("StornoSichtbar"));
-        stornieren.Bind(InputElement.IsEnabledProperty, AnsichtBindung("NichtBeschaeftigt"));
+        stornieren.Bind(Visual.IsVisibleProperty, new Binding("Stornierbar"));
+        stornieren.Bind(InputElement.IsEnabledProperty, AnsichtBindung("IstChef"));
         stornieren.Bind(Button.CommandProperty, AnsichtBindung("StornierenCommand"));
         stornieren.Bind(Button.CommandParameterProperty, new Binding());
         aktionen.Children.Add(stornieren);

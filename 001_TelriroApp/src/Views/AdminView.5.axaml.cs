@@ -14,11 +14,6 @@ namespace Telriro.App.Views;
 /// </summary>
 public sealed partial class AdminView : UserControl
 {
-    public AdminView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>Zeile eines Druckers: fünf Eingabefelder, Testdruck, Löschen und ein Hinweis.</summary>
     private static Control DruckerZeileErstellen()
     {
@@ -27,11 +22,11 @@ public sealed partial class AdminView : UserControl
             ColumnDefinitions = new ColumnDefinitions("120,180,*,90,90,150,60")
         };
 
-        raster.Children.Add(Feld("Bezeichnung", 0));
-        raster.Children.Add(Feld("Typ", 1));
-        raster.Children.Add(Feld("Adresse", 2));
+        raster.Children.Add(Feld("Id", 0));
+        raster.Children.Add(Feld("Name", 1));
+        raster.Children.Add(Feld("Host", 2));
         raster.Children.Add(Feld("Port", 3));
-        raster.Children.Add(Feld("Breite", 4));
+        raster.Children.Add(Feld("Zeichen", 4));
 
         var testdruck = new Button
         {
@@ -65,8 +60,8 @@ public sealed partial class AdminView : UserControl
 
         var hinweis = new TextBlock { Margin = new Thickness(6, 2, 0, 0) };
         hinweis.Classes.Add("hinweis");
-        hinweis.Bind(TextBlock.TextProperty, new Binding("Hinweis"));
-        hinweis.Bind(Visual.IsVisibleProperty, new Binding("Hinweis") { Converter = ObjectConverters.IsNotNull });
+        hinweis.Bind(TextBlock.TextProperty, new Binding("Status"));
+        hinweis.Bind(Visual.IsVisibleProperty, new Binding("Status") { Converter = ObjectConverters.IsNotNull });
 
         var zeile = new StackPanel { Margin = new Thickness(0, 4, 0, 4) };
         zeile.Children.Add(raster);

@@ -12,13 +12,12 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Telriro.App.Views;
 
 public sealed partial class AdminView : UserControl
 {
-    public AdminView() => AvaloniaXamlLoader.Load(this);
-
     private static Control BuildExpenseRow()
     {
         var row = new Grid
@@ -28,23 +27,23 @@ public sealed partial class AdminView : UserControl
         };
 
         var category = new ComboBox();
-        category.Bind(ItemsControl.ItemsSourceProperty, ViewModelBinding("Kategorien"));
+        category.Bind(ItemsControl.ItemsSourceProperty, ViewModelBinding("KategorieCodes"));
         category.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Kategorie"));
         row.Children.Add(category);
 
         var name = new TextBox();
         Grid.SetColumn(name, 1);
-        name.Bind(TextBox.TextProperty, new Binding("Bezeichnung"));
+        name.Bind(TextBox.TextProperty, new Binding("DruckerId"));
         row.Children.Add(name);
 
         var description = new TextBox();
         Grid.SetColumn(description, 2);
-        description.Bind(TextBox.TextProperty, new Binding("Beschreibung"));
+        description.Bind(TextBox.TextProperty, new Binding("Titel"));
         row.Children.Add(description);
 
         var paid = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
         Grid.SetColumn(paid, 3);
-        paid.Bind(ToggleButton.IsCheckedProperty, new Binding("Bezahlt"));
+        paid.Bind(ToggleButton.IsCheckedProperty, new Binding("JeStueck"));
         row.Children.Add(paid);
 
         var delete = new Button();

@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Telriro.App.Views
 {
@@ -28,23 +29,23 @@ namespace Telriro.App.Views
             };
             n0.Children.Add(new TextBox
             {
-                [!TextBox.TextProperty] = new Binding("Artikelnr"),
+                [!TextBox.TextProperty] = new Binding("Nummer"),
             });
             n0.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 1,
-                [!TextBox.TextProperty] = new Binding("Bezeichnung"),
+                [!TextBox.TextProperty] = new Binding("Name"),
             });
             n0.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 2,
-                [!TextBox.TextProperty] = new Binding("PreisText"),
+                [!TextBox.TextProperty] = new Binding("Preis"),
                 HorizontalContentAlignment = HorizontalAlignment.Right,
             });
             n0.Children.Add(new ComboBox
             {
                 [Grid.ColumnProperty] = 3,
-                [!ItemsControl.ItemsSourceProperty] = new Binding("DataContext.Kategorien")
+                [!ItemsControl.ItemsSourceProperty] = new Binding("DataContext.KategorieCodes")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
                 },
@@ -53,12 +54,12 @@ namespace Telriro.App.Views
             n0.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 4,
-                [!TextBox.TextProperty] = new Binding("Mindestbestand"),
+                [!TextBox.TextProperty] = new Binding("Position"),
             });
             n0.Children.Add(new CheckBox
             {
                 [Grid.ColumnProperty] = 5,
-                [!ToggleButton.IsCheckedProperty] = new Binding("MussPfand"),
+                [!ToggleButton.IsCheckedProperty] = new Binding("MitPfand"),
                 HorizontalAlignment = HorizontalAlignment.Center,
             });
 

@@ -7,18 +7,10 @@ namespace Telriro.App.Views.Layouts;
 /// Layout A: Kopf oben, Bestellspalte rechts (452 px breit), daneben
 /// scrollbar die Gruppen ESSEN, WEINE sowie FLASCHEN · VERKAUF · PFAND.
 /// </summary>
-public sealed class LayoutA : UserControl
+public sealed partial class LayoutA : UserControl
 {
     public LayoutA()
     {
         InitializeComponent(true);
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }
