@@ -165,7 +165,7 @@ public class VerwaltungTests
         Assert.Equal(["kasse", "drucker3"], dienste.Stammdaten.Drucker.Select(d => d.Id));
         Assert.Equal(["G>kasse", "VK>kasse", "G>drucker3*"], plan.Ausgaben.Select(a => $"{a.Kategorie}>{a.DruckerId}{(a.JeStueck ? "*" : "")}"));
         Assert.Equal(["Lindenhof"], plan.Kopfzeilen);
-        Assert.Equal(["Kasse", "Neuer Drucker"], dienste.DruckerStatus.Select(s => s.Drucker.Name));
+        Assert.Equal(["Kasse", "Küche"], dienste.DruckerStatus.Select(s => s.Drucker.Name));
     }
 
     [Fact]
