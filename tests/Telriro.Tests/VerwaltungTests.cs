@@ -74,6 +74,8 @@ public class VerwaltungTests
 
         admin.ExportierenCommand.Execute(null);
         var pfad = admin.Meldung!["Gespeichert: ".Length..];
+        Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
+            Path.GetDirectoryName(pfad));
         var bytes = File.ReadAllBytes(pfad);
         File.Delete(pfad);
         Assert.Equal([0xEF, 0xBB, 0xBF], bytes[..3]);

@@ -190,7 +190,7 @@ public sealed partial class AdminViewModel : ObservableObject
             // The file goes into the user's documents folder, named by the day, so exporting the
             // same day again overwrites the earlier file.
             var pfad = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+                Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
                 $"Telriro-Statistik-{Statistik.Tag:yyyy-MM-dd}.csv");
             // utf8bom: Excel liest deutsche Umlaute sonst als Müll.
             File.WriteAllText(pfad, csv.ToString(), new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
