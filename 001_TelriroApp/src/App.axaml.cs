@@ -44,10 +44,11 @@ public sealed partial class App : Avalonia.Application
                 _ = Task.Run(update.PruefenAsync);
             }
 
-            desktop.ShutdownRequested += async (_, _) =>
+            // Synchron: nach dem Ereignis endet die Hauptschleife, eine Fortsetzung liefe nie mehr.
+            desktop.ShutdownRequested += (_, _) =>
             {
                 if (_dienste is not null)
-                    await _dienste.DisposeAsync();
+                    _dienste.DisposeAsync().AsTask().GetAwaiter().GetResult();
             };
         }
         base.OnFrameworkInitializationCompleted();

@@ -47,7 +47,7 @@ public class DatenTests
     }
 
     [AvaloniaFact]
-    public async Task Sicherungen_beim_Start_auf_Knopfdruck_mit_Zusatzordner_und_Aufraeumen()
+    public void Sicherungen_beim_Start_Beenden_auf_Knopfdruck_mit_Zusatzordner_und_Aufraeumen()
     {
         var ordner = TestHilfe.NeuerOrdner();
         var sicherungen = Directory.CreateDirectory(Path.Combine(ordner, "Sicherungen")).FullName;
@@ -55,7 +55,7 @@ public class DatenTests
             File.WriteAllText(Path.Combine(sicherungen, $"telriro-2025-01-{i:00}.db"), "alt");
         var heute = $"telriro-{DateTime.Now:yyyy-MM-dd}.db";
 
-        await using var dienste = TestHilfe.Demo(ordner);
+        var dienste = TestHilfe.Demo(ordner);
         Assert.Equal(30, Directory.GetFiles(sicherungen).Length);
         Assert.True(File.Exists(Path.Combine(sicherungen, heute)));
         Assert.False(File.Exists(Path.Combine(sicherungen, "telriro-2025-01-02.db")));
@@ -72,6 +72,11 @@ public class DatenTests
         admin.JetztSichernCommand.Execute(null);
         Assert.StartsWith("Sicherung fehlgeschlagen: ", admin.Meldung);
         Assert.True(admin.MeldungIstFehler);
+
+        // Beim Beenden wie App: synchron auf dem UI-Thread; der Zusatzordner scheitert, die Kasse nicht.
+        File.Delete(Path.Combine(sicherungen, heute));
+        dienste.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        Assert.True(File.Exists(Path.Combine(sicherungen, heute)));
     }
 
     [Fact]
