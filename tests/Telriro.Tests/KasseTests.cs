@@ -123,6 +123,8 @@ public class KasseTests
         vm.TippenCommand.Execute(brot);
         vm.AbschliessenCommand.Execute(null);
         vm.PagerAbbrechenCommand.Execute(null);
+        vm.PagerOeffnenCommand.Execute(null);    // abgebrochen: der Pager allein speichert nichts
+        vm.PagerOkCommand.Execute(null);
         Assert.False(vm.IstLeer);
 
         await dienste.DisposeAsync();             // das Journal ist zu: Speichern scheitert
@@ -156,6 +158,9 @@ public class KasseTests
         vm.TippenCommand.Execute(brot);
         vm.TippenCommand.Execute(brot);
         vm.TippenCommand.Execute(brot);
+        Assert.Equal("Von Käsebrot sind nur noch 2 da", vm.Meldung);
+        vm.MeldungSchliessenCommand.Execute(null);
+        vm.PlusCommand.Execute(vm.Zeilen[0]);   // + am Bon hält dieselbe Grenze
         Assert.Equal("Von Käsebrot sind nur noch 2 da", vm.Meldung);
         Assert.Equal(2, brot.Menge);
 

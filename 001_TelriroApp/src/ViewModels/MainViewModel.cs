@@ -415,6 +415,12 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // A line whose number is no longer in the catalog is ignored.
         if (ArtikelMit(zeile.Nummer) is not { } artikel) return;
+        // Ein Artikel hält dieselben Grenzen wie seine Kachel: ausverkauft oder der Rest schon auf dem Bon.
+        if (!zeile.IstPfand && _varianten.TryGetValue(zeile.Nummer, out var kachel) && (kachel.Ausverkauft || kachel.Rest <= kachel.Menge))
+        {
+            Melden(kachel.Ausverkauft ? $"{Anzeigename(artikel)} ist ausverkauft" : $"Von {Anzeigename(artikel)} sind nur noch {kachel.Rest} da", fehler: true);
+            return;
+        }
         // Auf einer Zurück-Zeile heißt + ein weiteres Stück zurück
         Aendern(zeile.IstPfand && zeile.Zurueck
             ? Bestellung.PfandZurueck(artikel)
@@ -504,7 +510,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void PagerAbbrechen() => PagerOffen = false;
+    private void PagerAbbrechen() => PagerOffen = _wartetAufPager = false;
 
     [RelayCommand]
     private void PagerOhne()
