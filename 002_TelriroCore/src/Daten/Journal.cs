@@ -40,8 +40,16 @@ public sealed class Journal : IDisposable
             Pooling = false,
         }.ToString());
         db.Open();
-        Ausfuehren(db, "PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA foreign_keys=ON;");
-        Migrieren(db);
+        try
+        {
+            Ausfuehren(db, "PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA foreign_keys=ON;");
+            Migrieren(db);
+        }
+        catch
+        {
+            db.Dispose();
+            throw;
+        }
         return new Journal(db);
     }
 

@@ -51,7 +51,7 @@ public static partial class Gruppen
             // Die Kategorie gehört zum Schlüssel, sonst fiele "Bier" im Getränke-Bereich
             // mit einem gleichnamigen im Essen-Bereich zusammen.
             var schluessel = a.Kategorie.ToUpperInvariant() + "|" + name.ToUpperInvariant();
-            var i = gruppen.FindIndex(g => g.Schluessel == schluessel);
+            var i = gruppen.FindIndex(g => g.Schluessel == schluessel && g.Varianten.All(v => v.Bezeichnung.Length > 0));
 
             // Eine Gruppe nimmt eine weitere Variante nur als Größe entgegen, und nur,
             // wenn alle ihre Varianten Größen sind.
