@@ -13,7 +13,7 @@ namespace Telriro.App.Views
     {
         private static Control ArtikelZeileErstellen()
         {
-            var n0 = new Grid
+            var artikelZeile = new Grid
             {
                 Margin = new Thickness(0, 4, 0, 4),
                 ColumnDefinitions = new ColumnDefinitions
@@ -27,22 +27,22 @@ namespace Telriro.App.Views
                     new ColumnDefinition(GridLength.Parse("60"))
                 }
             };
-            n0.Children.Add(new TextBox
+            artikelZeile.Children.Add(new TextBox
             {
                 [!TextBox.TextProperty] = new Binding("Nummer"),
             });
-            n0.Children.Add(new TextBox
+            artikelZeile.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 1,
                 [!TextBox.TextProperty] = new Binding("Name"),
             });
-            n0.Children.Add(new TextBox
+            artikelZeile.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 2,
                 [!TextBox.TextProperty] = new Binding("Preis"),
                 HorizontalContentAlignment = HorizontalAlignment.Right,
             });
-            n0.Children.Add(new ComboBox
+            artikelZeile.Children.Add(new ComboBox
             {
                 [Grid.ColumnProperty] = 3,
                 [!ItemsControl.ItemsSourceProperty] = new Binding("DataContext.KategorieCodes")
@@ -51,12 +51,12 @@ namespace Telriro.App.Views
                 },
                 [!SelectingItemsControl.SelectedItemProperty] = new Binding("Kategorie"),
             });
-            n0.Children.Add(new TextBox
+            artikelZeile.Children.Add(new TextBox
             {
                 [Grid.ColumnProperty] = 4,
                 [!TextBox.TextProperty] = new Binding("Position"),
             });
-            n0.Children.Add(new CheckBox
+            artikelZeile.Children.Add(new CheckBox
             {
                 [Grid.ColumnProperty] = 5,
                 [!ToggleButton.IsCheckedProperty] = new Binding("MitPfand"),
@@ -73,7 +73,7 @@ namespace Telriro.App.Views
             };
             kreuz.Bind(Shape.StrokeProperty, kreuz.GetResourceObservable("Warnung"));
 
-            n0.Children.Add(new Button
+            artikelZeile.Children.Add(new Button
             {
                 [Grid.ColumnProperty] = 6,
                 [ToolTip.TipProperty] = "Artikel löschen",
@@ -88,7 +88,7 @@ namespace Telriro.App.Views
                     "rund"
                 },
             });
-            return n0;
+            return artikelZeile;
         }
     }
 }

@@ -14,9 +14,9 @@ namespace Telriro.App.Views;
 
 public sealed partial class AdminView : UserControl
 {
-    private void InitializeComponent() => InitializeComponent(null!, this);
+    private void InitializeComponent() => InitializeComponent(this);
 
-    private static void InitializeComponent(IServiceProvider _, AdminView adminView)
+    private static void InitializeComponent(AdminView adminView)
     {
         adminView[!TemplatedControl.BackgroundProperty] = new DynamicResourceExtension("Hintergrund");
         adminView.Styles.Add(new Style(x => x.OfType<TextBox>())
@@ -385,7 +385,7 @@ public sealed partial class AdminView : UserControl
                                             new ItemsControl
                                             {
                                                 [!ItemsControl.ItemsSourceProperty] = new Binding("Ausgaben"),
-                                                ItemTemplate = new FuncDataTemplate<AusgabeBearbeiten>((_, _) => BuildExpenseRow())
+                                                ItemTemplate = new FuncDataTemplate<AusgabeBearbeiten>((_, _) => AusgabeZeileErstellen())
                                             }
                                         }
                                     })

@@ -1,6 +1,6 @@
 /*
- * Builds one expense-editing grid row in code: a category choice, name and description boxes, a
- * paid checkbox and a round delete button. The row controls bind to the expense item itself, while
+ * Builds one print-route grid row in code: a category choice, printer-id and slip-title boxes, a
+ * per-piece checkbox and a round delete button. The row controls bind to the route item itself, while
  * the category list and the delete command come from the enclosing view's DataContext through
  * ViewModelBinding.
  */
@@ -18,7 +18,7 @@ namespace Telriro.App.Views;
 
 public sealed partial class AdminView : UserControl
 {
-    private static Control BuildExpenseRow()
+    private static Control AusgabeZeileErstellen()
     {
         var row = new Grid
         {
@@ -31,27 +31,27 @@ public sealed partial class AdminView : UserControl
         category.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Kategorie"));
         row.Children.Add(category);
 
-        var name = new TextBox();
-        Grid.SetColumn(name, 1);
-        name.Bind(TextBox.TextProperty, new Binding("DruckerId"));
-        row.Children.Add(name);
+        var printer = new TextBox();
+        Grid.SetColumn(printer, 1);
+        printer.Bind(TextBox.TextProperty, new Binding("DruckerId"));
+        row.Children.Add(printer);
 
         var description = new TextBox();
         Grid.SetColumn(description, 2);
         description.Bind(TextBox.TextProperty, new Binding("Titel"));
         row.Children.Add(description);
 
-        var paid = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
-        Grid.SetColumn(paid, 3);
-        paid.Bind(ToggleButton.IsCheckedProperty, new Binding("JeStueck"));
-        row.Children.Add(paid);
+        var perPiece = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
+        Grid.SetColumn(perPiece, 3);
+        perPiece.Bind(ToggleButton.IsCheckedProperty, new Binding("JeStueck"));
+        row.Children.Add(perPiece);
 
         var delete = new Button();
         Grid.SetColumn(delete, 4);
         delete.Classes.Add("rund");
         ToolTip.SetTip(delete, "Ausgabe löschen");
         delete.Bind(Button.CommandProperty, ViewModelBinding("AusgabeLoeschenCommand"));
-        // An empty Binding passes the row's own expense item as the parameter, which tells the
+        // An empty Binding passes the row's own route item as the parameter, which tells the
         // shared command which entry to delete.
         delete.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -73,7 +73,7 @@ public sealed partial class AdminView : UserControl
 
     /// <summary>
     /// Reads from the nearest UserControl's DataContext, because each row's own DataContext is a
-    /// single expense, not the view model.
+    /// single route, not the view model.
     /// </summary>
     private static Binding ViewModelBinding(string property) => new($"DataContext.{property}")
     {

@@ -47,16 +47,16 @@ public sealed partial class AdminView : UserControl
         abholung.Classes.Add("hinweis");
         raster.Children.Add(abholung);
 
-        var kunde = new TextBlock
+        var bestellt = new TextBlock
         {
             FontSize = 15,
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 12, 0),
         };
-        Grid.SetColumn(kunde, 2);
-        kunde.Bind(TextBlock.TextProperty, new Binding("Bon.Kurz"));
-        raster.Children.Add(kunde);
+        Grid.SetColumn(bestellt, 2);
+        bestellt.Bind(TextBlock.TextProperty, new Binding("Bon.Kurz"));
+        raster.Children.Add(bestellt);
 
         var summe = new TextBlock
         {

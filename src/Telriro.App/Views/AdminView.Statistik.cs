@@ -73,9 +73,9 @@ public sealed partial class AdminView : UserControl
         balken.Bind(Layoutable.WidthProperty, new Binding("Balkenbreite"));
         zeile.Children.Add(balken);
 
-        var anteil = ErstelleWerttext("Umsatz", 4, 16, FontWeight.Bold);
-        anteil.HorizontalAlignment = HorizontalAlignment.Right;
-        zeile.Children.Add(anteil);
+        var umsatz = ErstelleWerttext("Umsatz", 4, 16, FontWeight.Bold);
+        umsatz.HorizontalAlignment = HorizontalAlignment.Right;
+        zeile.Children.Add(umsatz);
 
         return zeile;
     }
