@@ -101,7 +101,7 @@ public sealed partial class App : Application
     private static IDataTemplate BuildBonZeileTemplate()
     {
         // The lambda ignores both arguments, so every receipt line gets its content from
-        // BuildBonZeileInhalt alone.
+        // BonzeileErstellen alone.
         return new FuncDataTemplate<BonZeile>((zeile, _) => BonzeileErstellen());
     }
 }

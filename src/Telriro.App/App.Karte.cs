@@ -25,15 +25,15 @@ public sealed partial class App : Avalonia.Application
         // resource resizes the tile.
         panel.Bind(Layoutable.HeightProperty, panel.GetResourceObservable("KartenHoehe"));
 
-        // The dish button and the group border share one Panel and overlap; IstArtikel and
-        // IstGruppe decide which of them is visible.
+        // The dish button and the group border share one Panel and overlap; Einzeln and
+        // HatGroessen decide which of them is visible.
         var artikelKnopf = new Button();
         panel.Children.Add(artikelKnopf);
         artikelKnopf.Classes.Add("karte");
         artikelKnopf.BindClass("ausverkauft", new Binding("Haupt.Ausverkauft"), null);
         artikelKnopf.Bind(Visual.IsVisibleProperty, new Binding("Einzeln"));
         // The tile's data context is the item, so the command is looked up on the enclosing
-        // window's data context and receives the item's Artikel as its parameter.
+        // window's data context and receives the item's Haupt as its parameter.
         artikelKnopf.Bind(Button.CommandProperty, new Binding("DataContext.TippenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
@@ -79,7 +79,7 @@ public sealed partial class App : Avalonia.Application
         badge.Child = badgeText;
         badgeText.Bind(TextBlock.TextProperty, new Binding("Haupt.Menge"));
 
-        // It is added after the other content and spans both rows, so when IstAusverkauft is true
+        // It is added after the other content and spans both rows, so when Haupt.Ausverkauft is true
         // the sold-out overlay is drawn over the whole tile.
         var ausverkauft = new Border();
         inhalt.Children.Add(ausverkauft);
@@ -120,7 +120,7 @@ public sealed partial class App : Avalonia.Application
         varianten.Bind(ItemsControl.ItemsSourceProperty, new Binding("Varianten"));
         varianten.Margin = new Thickness(0, 8, 0, 0);
         // Each variant list gets its panel from BuildKachelPanel, and each VarianteVm item gets
-        // a fresh control from BuildVarianteVorlage, which ignores the data arguments.
+        // a fresh control from BuildArtikelKachel, which ignores the data arguments.
         varianten.ItemsPanel = new FuncTemplate<Panel?>(BuildKachelPanel);
         varianten.ItemTemplate = new FuncDataTemplate<VarianteVm>((_, _) => BuildArtikelKachel());
 

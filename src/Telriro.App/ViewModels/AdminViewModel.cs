@@ -56,7 +56,7 @@ public sealed partial class AdminViewModel : ObservableObject
     public bool IstChef => !NurStatistik;
 
     /// <summary>
-    /// The notifications switch the Zeige flags along with Tab; a value not in the list shows no
+    /// The notifications switch the Aktiv flags along with Tab; a value not in the list shows no
     /// panel at all.
     /// </summary>
     [ObservableProperty]
@@ -91,7 +91,7 @@ public sealed partial class AdminViewModel : ObservableObject
     }
 
     /// <summary>
-    /// TagListe is rebuilt on each read, so this notification refreshes every IstGewaehlt flag.
+    /// TagListe is rebuilt on each read, so this notification refreshes every Gewaehlt flag.
     /// </summary>
     partial void OnGewaehlterTagChanged(DateOnly? value) => OnPropertyChanged(nameof(TagListe));
 
