@@ -60,11 +60,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>
     /// Cash given as a string of cent digits with no separator, so "1250" means 12.50 €.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(RueckgeldText), "HatRueckgeld", nameof(RueckgeldFehlt), nameof(GegebenText))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(RueckgeldText), nameof(HatRueckgeld), nameof(RueckgeldFehlt), nameof(GegebenText))]
     private string _gegebenEingabe = string.Empty;
     [ObservableProperty]
     private int _bonnummer;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(PagerText), "HatPager")]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(PagerText), nameof(HatPager))]
     private int? _pager;
     [ObservableProperty]
     private bool _pagerOffen;
