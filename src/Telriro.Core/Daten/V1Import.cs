@@ -126,7 +126,7 @@ public static class V1Import
                     || !DateOnly.TryParseExact(teile[0], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var tag)
                     || !int.TryParse(teile[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var nummer)
                     || !KatalogCsv.TryPreis(teile[4], out var preis)
-                    || !int.TryParse(teile[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out var menge))
+                    || !int.TryParse(teile[7], NumberStyles.Integer, CultureInfo.InvariantCulture, out var artikelNummer))
                 {
                     warnungen.Add($"{Path.GetFileName(datei)} Zeile {zeile}: nicht lesbar – übersprungen");
                     continue;
@@ -140,7 +140,7 @@ public static class V1Import
                     teile[1],
                     nummer,
                     new GespeichertePosition(
-                        menge,
+                        artikelNummer,
                         teile[3],
                         druck,
                         preis,

@@ -81,7 +81,6 @@ public static class KatalogCsv
         {
             fehler = "Preis „" + Feld("Preis") + "“ ungültig"; return false;
         }
-        const string völligFehler = "Typ leer";
         // Sortnummer leer oder unlesbar: Position 0, statt den Import zu kippen.
         if (!int.TryParse(Feld("Sortnummer"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var position))
         {
@@ -90,7 +89,7 @@ public static class KatalogCsv
         var kategorie = Feld("Typ").ToUpperInvariant();
         if (kategorie.Length == 0)
         {
-            fehler = völligFehler; return false;
+            fehler = "Typ leer"; return false;
         }
         artikel = new(nummer, name, preis, kategorie, position, Wahr(Feld("Pfand")));
         fehler = string.Empty;
@@ -110,7 +109,7 @@ public static class KatalogCsv
     internal static IReadOnlyList<string> ZeileTeilen(string zeile)
     {
         var feld = new List<string>();
-        var postenteil = new StringBuilder();
+        var feldInhalt = new StringBuilder();
         var quotiert = false;
         for (var i = 0; i < zeile.Length; i++)
         {
@@ -119,7 +118,7 @@ public static class KatalogCsv
             {
                 if (quotiert && i + 1 < zeile.Length && zeile[i + 1] == '"')
                 {
-                    postenteil.Append('"');
+                    feldInhalt.Append('"');
                     i++;
                 }
                 else
@@ -129,15 +128,15 @@ public static class KatalogCsv
             }
             else if (zeichen == ',' && !quotiert)
             {
-                feld.Add(postenteil.ToString());
-                postenteil.Clear();
+                feld.Add(feldInhalt.ToString());
+                feldInhalt.Clear();
             }
             else
             {
-                postenteil.Append(zeichen);
+                feldInhalt.Append(zeichen);
             }
         }
-        feld.Add(postenteil.ToString());
+        feld.Add(feldInhalt.ToString());
         return feld;
     }
 }
