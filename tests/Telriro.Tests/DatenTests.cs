@@ -6,7 +6,7 @@ using Telriro.Core.Daten;
 
 namespace Telriro.Tests;
 
-/// <summary>Issue 6: Datensicherung, einmaliger Import der alten Daten, Migration des Journals.</summary>
+/// <summary>Datensicherung, einmaliger Import der alten Daten, Migration des Journals.</summary>
 public class DatenTests
 {
     [Fact]

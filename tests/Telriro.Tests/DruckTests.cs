@@ -72,7 +72,7 @@ public static class Warten
         daten.AsSpan().IndexOf(EscPos.Kodieren(text)) >= 0;
 }
 
-/// <summary>Issue 4: Drucken aus der laufenden App und die Regeln darunter.</summary>
+/// <summary>Drucken aus der laufenden App und die Regeln darunter.</summary>
 public class DruckTests
 {
     private static readonly Artikel Brot = new(1, "Käsebrot", 4.5m, "E", 1, true);

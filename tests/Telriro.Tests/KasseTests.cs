@@ -6,7 +6,7 @@ using Telriro.Core.Katalog;
 
 namespace Telriro.Tests;
 
-/// <summary>Issue 3: die Kassenjobs über MainViewModel und AppDienste auf dem echten Journal.</summary>
+/// <summary>Die Kassenjobs über MainViewModel und AppDienste auf dem echten Journal.</summary>
 public class KasseTests
 {
     private static (MainViewModel Vm, VarianteVm Brot, VarianteVm Wein) Kasse(App.Dienste.AppDienste dienste)

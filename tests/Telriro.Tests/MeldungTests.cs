@@ -6,7 +6,7 @@ using Telriro.App.Dienste;
 
 namespace Telriro.Tests;
 
-/// <summary>Issue 7: Fehlermeldung an den Ingest (--bugsink-test) und der Update-Dienst.</summary>
+/// <summary>Fehlermeldung an den Ingest (--bugsink-test) und der Update-Dienst.</summary>
 public class MeldungTests
 {
     /// <summary>Nimmt auf einem Loopback-Port an, was das SDK schickt, entpackt gzip.</summary>

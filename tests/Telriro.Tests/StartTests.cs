@@ -6,7 +6,7 @@ using Telriro.App.Views;
 
 namespace Telriro.Tests;
 
-/// <summary>Issue 2: die App startet, zeigt alle sechs Layouts und die Verwaltung ohne Binding-Fehler.</summary>
+/// <summary>Die App startet, zeigt alle sechs Layouts und die Verwaltung ohne Binding-Fehler.</summary>
 public class StartTests
 {
     [AvaloniaFact]

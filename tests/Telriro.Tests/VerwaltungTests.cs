@@ -7,7 +7,7 @@ using Telriro.Core.Katalog;
 
 namespace Telriro.Tests;
 
-/// <summary>Issue 5: die Jobs der Verwaltung über AdminViewModel und MainViewModel auf AppDienste.</summary>
+/// <summary>Die Jobs der Verwaltung über AdminViewModel und MainViewModel auf AppDienste.</summary>
 public class VerwaltungTests
 {
     private static void Verkaufen(MainViewModel vm, params VarianteVm[] varianten)
