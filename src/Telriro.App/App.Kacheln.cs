@@ -5,16 +5,12 @@
  */
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Telriro.App.ViewModels;
-using Telriro.App.Views;
-using Velopack;
-using Velopack.Sources;
 
 namespace Telriro.App;
 

@@ -16,8 +16,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telriro.App.Dienste;
 using Telriro.Core.Bestellungen;
-using Telriro.Core.Daten;
-using Telriro.Core.Druck;
 using Telriro.Core.Katalog;
 
 namespace Telriro.App.ViewModels;

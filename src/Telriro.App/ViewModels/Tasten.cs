@@ -1,5 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using Telriro.Core.Katalog;
 
 namespace Telriro.App.ViewModels;

@@ -1,6 +1,5 @@
 using System;
 using Avalonia.Data.Converters;
-using Avalonia.Media;
 
 namespace Telriro.App.ViewModels;
 

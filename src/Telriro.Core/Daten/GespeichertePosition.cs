@@ -1,6 +1,3 @@
-using Telriro.Core.Bestellungen;
-using Telriro.Core.Druck;
-
 namespace Telriro.Core.Daten;
 
 /// <summary>

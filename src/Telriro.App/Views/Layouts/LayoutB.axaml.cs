@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input;
 namespace Telriro.App.Views.Layouts
 {
     public sealed partial class LayoutB : UserControl
