@@ -132,7 +132,7 @@ public static class V1Import
                     continue;
                 }
 
-                var druck = teile[5].Trim().ToUpperInvariant();
+                var kategorie = teile[5].Trim().ToUpperInvariant();
                 var gutgeschrieben = teile[9].Trim().Equals("True", StringComparison.OrdinalIgnoreCase);
 
                 ergebnis.Add((
@@ -142,10 +142,10 @@ public static class V1Import
                     new GespeichertePosition(
                         artikelNummer,
                         teile[3],
-                        druck,
+                        kategorie,
                         preis,
                         gutgeschrieben ? -1 : 1,
-                        druck == "PG" || druck == "PE")));
+                        kategorie == "PG" || kategorie == "PE")));
             }
         }
 
