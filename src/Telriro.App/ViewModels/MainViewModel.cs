@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Zeilen), nameof(SummeText), nameof(PfandText),
         nameof(WarenText), nameof(HatPfand), nameof(IstLeer), nameof(GegebenVorschlaege), nameof(DruckenText),
         nameof(HatEssen)), NotifyCanExecuteChangedFor(nameof(AbschliessenCommand))]
-    private Telriro.Core.Bestellungen.Bestellung _bestellung = Telriro.Core.Bestellungen.Bestellung.Leer;
+    private Bestellung _bestellung = Bestellung.Leer;
     /// <summary>
     /// Cash given as a string of cent digits with no separator, so "1250" means 12.50 €.
     /// </summary>
@@ -600,7 +600,7 @@ public sealed partial class MainViewModel : ObservableObject
         BestandAnwenden();
     }
 
-    private void Aendern(Telriro.Core.Bestellungen.Bestellung neu)
+    private void Aendern(Bestellung neu)
     {
         Bestellung = neu;
         // Any order change clears the cash given, because the change shown would no longer match
@@ -713,7 +713,7 @@ public sealed partial class MainViewModel : ObservableObject
         _ => _katalog.KategorieVon(pfand.Kategorie)?.Name ?? "Pfand"
     };
 
-    private Avalonia.Media.IBrush FarbeVon(string kategorie) =>
+    private IBrush FarbeVon(string kategorie) =>
         Brush.Parse(_katalog.KategorieVon(kategorie)?.Farbe ?? PfandFarbe);
 
     /// <summary>
